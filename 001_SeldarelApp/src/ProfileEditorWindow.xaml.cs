@@ -25,7 +25,34 @@ public sealed partial class ProfileEditorWindow : Window
     private bool _approvedClose;
     public UserProfile Profile { get; private set; } = default!;
 
-    private static void AddField(Panel panel, string label, Control control)
+    public ProfileEditorWindow(PortableStore store, UserProfile? profile = null)
+    {
+        _store = store; _original = profile;
+        SetResourceReference(StyleProperty, typeof(Window));
+        Title = profile is null ? "Create profile" : "Profile settings"; Width = 520; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        var panel = new StackPanel { Margin = new Thickness(30) };
+        _name = new TextBox { Text = profile?.DisplayName ?? "" };
+        _call = new TextBox { Text = profile?.CallSign ?? "" };
+        // A new profile starts in this computer's zone; an edited one keeps the zone it has.
+        var zones = TimeZoneInfo.GetSystemTimeZones();
+        _zone = new ComboBox { ItemsSource = zones, DisplayMemberPath = nameof(TimeZoneInfo.DisplayName), SelectedItem = zones.FirstOrDefault(z => z.Id == (profile?.TimeZoneId ?? TimeZoneInfo.Local.Id)) };
+        AddField(panel, "Display name*", _name);
+        AddField(panel, "Your call sign (optional)", _call);
+        AddField(panel, "Time zone*", _zone);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 90, Margin = new Thickness(0, 0, 10, 0) };
+        var save = new Button { Content = profile is null ? "Create profile" : "Save settings", IsDefault = true };
+        save.SetResourceReference(StyleProperty, "PrimaryButton"); save.Click += Save;
+        buttons.Children.Add(cancel); buttons.Children.Add(save); panel.Children.Add(buttons);
+        Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        MaxHeight = SystemParameters.WorkArea.Height;
+        Closing += OnClosing;
+        // Taken only once the fields hold their opening values, so an untouched form closes
+        // without asking.
+        _initialState = Fingerprint();
+    }
+
+    internal static void AddField(Panel panel, string label, FrameworkElement control)
     {
         var text = new TextBlock { Text = label };
         text.SetResourceReference(StyleProperty, "FieldLabel");

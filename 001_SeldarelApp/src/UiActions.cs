@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Seldarel.Core;
@@ -56,7 +57,7 @@ internal static class UiActions
                 return RecoverLogbook(owner, store, profile, exception);
             // Only this retry may create the database; every other OpenProfile call here opens
             // existing files only.
-            try { return store.OpenProfile(profile, createDatabaseIfMissing: true); } catch (Exception ex) { Error(owner, ex); return null; }
+            try { return store.OpenProfile(profile, createMissing: true); } catch (Exception ex) { Error(owner, ex); return null; }
         }
         catch (Exception exception) when (exception is IOException or Microsoft.Data.Sqlite.SqliteException) { return RecoverLogbook(owner, store, profile, exception); }
         catch (Exception exception) { Error(owner, exception, "Unable to open profile"); return null; }

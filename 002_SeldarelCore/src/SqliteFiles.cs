@@ -12,14 +12,18 @@ internal static class SqliteFiles
     internal const int LogbookApplicationId = 1_312_240_460;
     internal const int SchemaVersion = 1;
 
-    internal static SqliteConnection Open(string path, bool create = false, bool readOnly = false)
+    /// <summary>
+    /// writable creates the file as create does. strictTrustedSchema turns SQLite's trusted_schema
+    /// off, for a file that has not been validated yet.
+    /// </summary>
+    internal static SqliteConnection Open(string path, bool create = false, bool readOnly = false, bool writable = false, bool strictTrustedSchema = false)
     {
         // Pooling is off so disposing the connection releases the file at once, letting it be
         // copied, replaced or deleted afterwards.
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = path,
-            Mode = readOnly ? SqliteOpenMode.ReadOnly : create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
+            Mode = readOnly ? SqliteOpenMode.ReadOnly : create || writable ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
             Pooling = false,
             DefaultTimeout = 10
         };
@@ -27,6 +31,7 @@ internal static class SqliteFiles
         try
         {
             connection.Open();
+            if (strictTrustedSchema) Execute(connection, "PRAGMA trusted_schema=OFF;");
             if (!readOnly)
             {
                 using var command = connection.CreateCommand();
