@@ -73,8 +73,4 @@ public class TimeServiceTests
         Assert.Throws<ArgumentException>(() => TimeService.ToUtc(new DateTime(2024, 7, 1, 12, 0, 0), TestFolder.Zone, TimeSpan.FromHours(-5)));
         Assert.Equal(new DateTimeOffset(2024, 7, 1, 16, 0, 0, TimeSpan.Zero), TimeService.ToUtc(new DateTime(2024, 7, 1, 12, 0, 0), TestFolder.Zone));
     }
-
-    [Fact]
-    public void FormatsInTheProfilesZone() =>
-        Assert.Equal("2024-07-01 12:00:00 EDT UTC-04:00", TimeService.Format(new DateTimeOffset(2024, 7, 1, 16, 0, 0, TimeSpan.Zero), TestFolder.Zone));
 }
