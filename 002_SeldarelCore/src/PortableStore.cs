@@ -247,19 +247,29 @@ COMMIT;");
         var backups = Path.Combine(DataPath, "Backups");
         Directory.CreateDirectory(backups);
         var temp = Path.Combine(DataPath, $"Profiles-update-{Guid.NewGuid():N}.tmp");
-        SqliteFiles.CopyDatabase(ProfilesDatabasePath, temp);
-        using (var connection = SqliteFiles.Open(temp, strictTrustedSchema: false))
-        {
-            change(connection);
-            SqliteFiles.Validate(connection, 1312240464);
-            _ = ReadProfiles(connection);
-        }
         var backup = SqliteFiles.UniqueBackupPath(backups, "Profiles");
         var backupTemp = backup + ".tmp";
-        // The backup is written under a .tmp name first, so a partially copied file never carries
-        // a final backup name or gets counted by pruning.
-        SqliteFiles.CopyDatabase(temp, backupTemp);
-        File.Move(backupTemp, backup);
+        try
+        {
+            SqliteFiles.CopyDatabase(ProfilesDatabasePath, temp);
+            using (var connection = SqliteFiles.Open(temp, strictTrustedSchema: false))
+            {
+                change(connection);
+                SqliteFiles.Validate(connection, 1312240464);
+                _ = ReadProfiles(connection);
+            }
+            // The backup is written under a .tmp name first, so a partially copied file never
+            // carries a final backup name or gets counted by pruning.
+            SqliteFiles.CopyDatabase(temp, backupTemp);
+            File.Move(backupTemp, backup);
+        }
+        catch
+        {
+            // A refused change or a failed copy deletes both .tmp files, so none piles up in Data.
+            foreach (var leftover in new[] { temp, backupTemp })
+                try { File.Delete(leftover); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            throw;
+        }
         try { File.Replace(temp, ProfilesDatabasePath, null, ignoreMetadataErrors: true); }
         catch { try { File.Delete(backup); } catch (IOException) { } catch (UnauthorizedAccessException) { } throw; }
         // Pruning runs only after a successful replace, keeping 20 "Profiles" backups.

@@ -228,11 +228,16 @@ ON CONFLICT(Id) DO UPDATE SET CallSign=excluded.CallSign,ContactTimeUtc=excluded
         var final = SqliteFiles.UniqueBackupPath(BackupsPath, prefix);
         var part = final + ".tmp";
         // The copy is validated with strict schema checks before it is given a final name, so an
-        // invalid copy never looks like a usable backup.
-        SqliteFiles.CopyDatabase(DatabasePath, part);
-        using (var connection = SqliteFiles.Open(part, strictTrustedSchema: true))
-            ValidateDatabase(connection);
-        File.Move(part, final);
+        // invalid copy never looks like a usable backup. A failed copy or check deletes the .tmp
+        // file, so failed attempts do not pile up in the backups folder.
+        try
+        {
+            SqliteFiles.CopyDatabase(DatabasePath, part);
+            using (var connection = SqliteFiles.Open(part, strictTrustedSchema: true))
+                ValidateDatabase(connection);
+            File.Move(part, final);
+        }
+        catch { try { File.Delete(part); } catch (IOException) { } catch (UnauthorizedAccessException) { } throw; }
         // Keeps the 20 newest "Logbook" backups. OriginalBeforeRestore files use a different
         // prefix.
         if (prune) SqliteFiles.PruneBackups(BackupsPath, "Logbook", 20);
@@ -284,9 +289,15 @@ ON CONFLICT(Id) DO UPDATE SET CallSign=excluded.CallSign,ContactTimeUtc=excluded
         // A temporary copy plus platform-safe atomic replacement prevents a failed OS copy
         // from leaving the original logbook partially overwritten.
         var candidate = Path.Combine(profileDirectory, $"Logbook-restore-{Guid.NewGuid():N}.tmp");
-        SqliteFiles.CopyDatabase(backupPath, candidate);
-        // Revalidated after copying, because the copy itself can differ from a source that passed.
-        using (var copied = SqliteFiles.Open(candidate, strictTrustedSchema: true)) ValidateDatabase(copied, profileId);
+        try
+        {
+            SqliteFiles.CopyDatabase(backupPath, candidate);
+            // Revalidated after copying, because the copy itself can differ from a source that
+            // passed.
+            using (var copied = SqliteFiles.Open(candidate, strictTrustedSchema: true)) ValidateDatabase(copied, profileId);
+        }
+        // A failed copy or check deletes the .tmp candidate, so none is left in the profile folder.
+        catch { try { File.Delete(candidate); } catch (IOException) { } catch (UnauthorizedAccessException) { } throw; }
         // The GUID makes the name unique even for several restores within one second.
         var originalCopy = Path.Combine(backupDirectory, $"OriginalBeforeRestore-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.db");
         var movedOriginalSidecars = new List<(string Original, string Saved)>();
